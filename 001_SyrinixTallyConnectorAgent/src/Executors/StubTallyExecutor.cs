@@ -59,7 +59,7 @@ public sealed class StubTallyExecutor : ITallyExecutor
     private static JsonElement StubAlterIds()
     {
         // These are fixed values with no link to the AlterIds in the ledger or voucher fixtures.
-        const string json = "{\"alterIdMasters\":42,\"alterIdVouchers\":1234}";
+        const string json = "{\"mastersLastAlterId\":42,\"vouchersLastAlterId\":1234}";
 
         // The document is disposed when this method returns, and its elements become unusable.
         // Clone copies the root into a standalone element that outlives the document.
@@ -843,8 +843,8 @@ public sealed class StubTallyExecutor : ITallyExecutor
         // XML was sent.
         var envelope = new
         {
-            httpStatus = 200,
-            responseBody = "<ENVELOPE><HEADER><VERSION>1</VERSION><STATUS>1</STATUS></HEADER><BODY></BODY></ENVELOPE>",
+            statusCode = 200,
+            body = "<ENVELOPE><HEADER><VERSION>1</VERSION><STATUS>1</STATUS></HEADER><BODY></BODY></ENVELOPE>",
         };
 
         var serialized = JsonSerializer.SerializeToUtf8Bytes(envelope, FrameJsonOptions.Default);

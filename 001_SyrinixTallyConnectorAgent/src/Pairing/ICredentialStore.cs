@@ -1,0 +1,11 @@
+namespace Syrinix.TallyConnector.Agent.Pairing;
+
+/// <summary>Keeps the <see cref="DeviceCredentials"/> that pairing issued.</summary>
+public interface ICredentialStore
+{
+    /// <summary>The credentials file, whether or not it exists yet.</summary>
+    string FilePath { get; }
+
+    /// <summary>The stored credentials; null when no credentials file exists.</summary>
+    Task<DeviceCredentials?> LoadAsync(CancellationToken cancellationToken);
+}
