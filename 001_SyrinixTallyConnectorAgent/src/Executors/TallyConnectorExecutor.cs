@@ -43,7 +43,8 @@ namespace Syrinix.TallyConnector.Agent.Executors;
 /// <see cref="TallyExecutionException"/> with the wire-protocol error
 /// code:</para>
 /// <list type="bullet">
-/// <item><description><see cref="TallyConnectivityException"/> (HTTP-level transport
+/// <item><description><see cref="TallyConnectivityException"/>, or the raw-XML POST's
+/// <see cref="HttpRequestException"/> (HTTP-level transport
 /// failure reaching Tally on localhost) → <c>TALLY_UNREACHABLE</c>
 /// retryable.</description></item>
 /// <item><description>Anything else → <c>TALLY_ERROR</c> not retryable.</description></item>
@@ -125,7 +126,7 @@ public sealed class TallyConnectorExecutor : ITallyExecutor
                         $"Operation '{request.Operation}' is allow-listed but not yet implemented by the Phase 0.5 executor.")
             };
         }
-        catch (TallyConnectivityException ex)
+        catch (Exception ex) when (ex is TallyConnectivityException or HttpRequestException)
         {
             throw new TallyExecutionException(
                 "TALLY_UNREACHABLE",
@@ -146,7 +147,7 @@ public sealed class TallyConnectorExecutor : ITallyExecutor
         }
         catch (Exception ex)
         {
-            // Anything else (HTTP-level, XML parse, etc.) — bucket as TALLY_ERROR.
+            // Anything else (Tally's error answer, XML parse, etc.) — bucket as TALLY_ERROR.
             throw new TallyExecutionException(
                 "TALLY_ERROR",
                 $"Tally returned an error executing '{request.Operation}': {ex.Message}",
