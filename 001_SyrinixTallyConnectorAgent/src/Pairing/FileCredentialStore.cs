@@ -27,4 +27,11 @@ public sealed class FileCredentialStore : ICredentialStore
         await using var stream = File.OpenRead(FilePath);
         return await JsonSerializer.DeserializeAsync<DeviceCredentials>(stream, FrameJsonOptions.Default, cancellationToken).ConfigureAwait(false);
     }
+
+    public async Task SaveAsync(DeviceCredentials credentials, CancellationToken cancellationToken)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath))!);
+        await using var stream = File.Create(FilePath);
+        await JsonSerializer.SerializeAsync(stream, credentials, FrameJsonOptions.Default, cancellationToken).ConfigureAwait(false);
+    }
 }

@@ -8,4 +8,7 @@ public interface ICredentialStore
 
     /// <summary>The stored credentials; null when no credentials file exists.</summary>
     Task<DeviceCredentials?> LoadAsync(CancellationToken cancellationToken);
+
+    /// <summary>Writes the credentials to <see cref="FilePath"/>, replacing any there.</summary>
+    Task SaveAsync(DeviceCredentials credentials, CancellationToken cancellationToken);
 }
