@@ -14,13 +14,12 @@ public static class TallyStandIn
 {
     public static void Main(string[] args) => Create(args).Run();
 
-    /// <summary>The stand-in's web application; <c>--data</c> names another data file.</summary>
     public static WebApplication Create(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         var app = builder.Build();
-        var data = XElement.Load(app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "tally-data.xml"));
+        var data = XElement.Load(Path.Combine(AppContext.BaseDirectory, "tally-data.xml"));
         app.MapPost("/", async (HttpRequest request) =>
         {
             var xml = await new StreamReader(request.Body).ReadToEndAsync();

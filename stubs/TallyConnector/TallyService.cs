@@ -98,7 +98,7 @@ public class TallyService
         }
         catch (HttpRequestException ex)
         {
-            throw new TallyConnectivityException($"could not reach Tally at {_url}: {ex.Message}", ex);
+            throw new TallyConnectivityException(ex.Message, ex);
         }
 
         var answer = XElement.Parse(body);
