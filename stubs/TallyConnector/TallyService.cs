@@ -32,15 +32,15 @@ public class TallyService
     /// <summary>Every company loaded in Tally.</summary>
     public async Task<List<Company>> GetCompaniesAsync(CancellationToken cancellationToken = default)
     {
-        var objects = await ExportAsync(nameof(Company), new RequestOptions(), cancellationToken).ConfigureAwait(false);
+        var objects = await ExportAsync(nameof(Company), null, new RequestOptions(), cancellationToken).ConfigureAwait(false);
         return objects.Select(o => (Company)Read(typeof(Company), o, null)).ToList();
     }
 
     /// <summary>The last master and voucher alter ids of the company; null when Tally has none open.</summary>
     public async Task<LastAlterIdsRoot?> GetLastAlterIdsAsync(CancellationToken cancellationToken = default)
     {
-        var options = new RequestOptions { Company = _company, FetchList = ["ALTMSTID", "ALTVCHID"] };
-        var objects = await ExportAsync(nameof(Company), options, cancellationToken).ConfigureAwait(false);
+        var options = new RequestOptions { FetchList = ["ALTMSTID", "ALTVCHID"] };
+        var objects = await ExportAsync(nameof(Company), _company, options, cancellationToken).ConfigureAwait(false);
         return objects.Count == 0 ? null : (LastAlterIdsRoot)Read(typeof(LastAlterIdsRoot), objects[0], null);
     }
 
@@ -52,7 +52,7 @@ public class TallyService
     public async Task<PaginatedResponse<T>?> GetObjectsAsync<T>(PaginatedRequestOptions options, CancellationToken cancellationToken = default)
         where T : TallyBaseObject
     {
-        var objects = await ExportAsync(typeof(T).Name, options, cancellationToken).ConfigureAwait(false);
+        var objects = await ExportAsync(typeof(T).Name, options.Company ?? _company, options, cancellationToken).ConfigureAwait(false);
         var size = options.RecordsPerPage > 0 ? options.RecordsPerPage : Math.Max(objects.Count, 1);
         return new PaginatedResponse<T>
         {
@@ -63,15 +63,15 @@ public class TallyService
     }
 
     /// <summary>
-    /// Posts an export of the collection of <paramref name="type"/> and gives back the objects of
-    /// the answer. Throws <see cref="TallyConnectivityException"/> when Tally can't be reached and
+    /// Posts an export of the collection of <paramref name="type"/>, read from
+    /// <paramref name="company"/> when one is named, and gives back the objects of the answer. Throws <see cref="TallyConnectivityException"/> when Tally can't be reached and
     /// <see cref="InvalidOperationException"/> when Tally answers with an error.
     /// </summary>
-    private async Task<List<XElement>> ExportAsync(string type, RequestOptions options, CancellationToken ct)
+    private async Task<List<XElement>> ExportAsync(string type, string? company, RequestOptions options, CancellationToken ct)
     {
         var id = "Syrinix" + type;
         var variables = new XElement("STATICVARIABLES", new XElement("SVEXPORTFORMAT", "$$SysName:XML"));
-        if ((options.Company ?? _company) is { } company) variables.Add(new XElement("SVCURRENTCOMPANY", company));
+        if (company is not null) variables.Add(new XElement("SVCURRENTCOMPANY", company));
         if (options.FromDate is { } from) variables.Add(new XElement("SVFROMDATE", TallyDate(from)));
         if (options.ToDate is { } to) variables.Add(new XElement("SVTODATE", TallyDate(to)));
         var collection = new XElement("COLLECTION", new XAttribute("NAME", id),
