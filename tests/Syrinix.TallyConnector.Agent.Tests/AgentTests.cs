@@ -1,6 +1,8 @@
 using System.Text.Json;
+using Syrinix.TallyConnector.Agent.Pairing;
 using Syrinix.TallyConnector.Stubs.Hub;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
 namespace Syrinix.TallyConnector.Agent.Tests;
@@ -109,5 +111,23 @@ public class AgentTests
         var second = JsonDocument.Parse(File.ReadAllText(credentialFile)).RootElement;
         Assert.NotEqual(first.GetProperty("deviceToken").GetString(), second.GetProperty("deviceToken").GetString());
         Assert.Equal(first.GetProperty("installationId").GetString(), second.GetProperty("installationId").GetString());
+    }
+
+    [Fact]
+    public void Default_credential_path_is_absolute_under_local_data_even_when_that_folder_is_missing()
+    {
+        var dataHome = Path.Combine(Directory.CreateTempSubdirectory("agent-test").FullName, "missing", "share");
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        try
+        {
+            using var host = Program.CreateBuilder([]).Build();
+            Assert.Equal(Path.Combine(dataHome, "Syrinix", "TallyConnector", "credentials.json"),
+                host.Services.GetRequiredService<ICredentialStore>().FilePath);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
+        }
     }
 }

@@ -15,7 +15,7 @@ public sealed class FileCredentialStore : ICredentialStore
     {
         var configured = options.Value.CredentialFilePath;
         FilePath = string.IsNullOrWhiteSpace(configured)
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Syrinix", "TallyConnector", "credentials.json")
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Syrinix", "TallyConnector", "credentials.json")
             : configured;
     }
 
