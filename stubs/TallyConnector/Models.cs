@@ -64,17 +64,9 @@ public class VoucherLedger
     [XmlElement("LEDGERNAME")] public string? LedgerName { get; set; }
     [XmlElement("LEDGERID")] public string? LedgerId { get; set; }
     /// <summary>Signed as Tally writes it: negative for a debit.</summary>
-    [XmlElement("AMOUNT")] public TallyAmount? Amount { get; set; }
+    [XmlElement("AMOUNT")] public decimal? Amount { get; set; }
     [XmlElement("ISDEEMEDPOSITIVE")] public bool? IsDeemedPositive { get; set; }
     [XmlElement("ISPARTYLEDGER")] public bool? IsPartyLedger { get; set; }
-}
-
-/// <summary>An amount as Tally writes it; reads as its decimal value.</summary>
-public sealed class TallyAmount(decimal value)
-{
-    public decimal Value { get; } = value;
-
-    public static implicit operator decimal(TallyAmount amount) => amount.Value;
 }
 
 /// <summary>A party's GST registration; the members after the first two are named as Tally writes them.</summary>

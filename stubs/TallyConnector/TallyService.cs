@@ -153,7 +153,6 @@ public class TallyService
         if (t == typeof(string)) return text;
         if (t == typeof(bool)) return text.Equals("Yes", StringComparison.OrdinalIgnoreCase);
         if (t == typeof(DateTime)) return DateTime.ParseExact(text, "yyyyMMdd", CultureInfo.InvariantCulture);
-        if (t == typeof(TallyAmount)) return new TallyAmount(decimal.Parse(text, NumberStyles.Number, CultureInfo.InvariantCulture));
         if (t.IsEnum) return Enum.TryParse(t, text.Replace(" ", ""), true, out var value) ? value! : Activator.CreateInstance(t)!;
         return Convert.ChangeType(text, t, CultureInfo.InvariantCulture);
     }

@@ -783,9 +783,10 @@ public sealed class StubTallyExecutor : ITallyExecutor
 
     private static string ExtractReportName(RequestFrame request)
     {
-        // Only a string value counts. A number or other kind fails the same way as a missing
-        // property.
-        if (request.Params.TryGetProperty("reportName", out var prop) && prop.ValueKind == JsonValueKind.String)
+        // Only a string value in an object counts. A number or other kind, or params that are not
+        // an object, fail the same way as a missing property.
+        if (request.Params.ValueKind == JsonValueKind.Object
+            && request.Params.TryGetProperty("reportName", out var prop) && prop.ValueKind == JsonValueKind.String)
         {
             var raw = prop.GetString();
             if (!string.IsNullOrEmpty(raw))

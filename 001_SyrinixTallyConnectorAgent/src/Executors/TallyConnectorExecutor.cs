@@ -357,7 +357,7 @@ public sealed class TallyConnectorExecutor : ITallyExecutor
         // Wire contract is the UNSIGNED ABSOLUTE value, with the sign carried in IsDeemedPositive.
         // In a Tally LEDGERENTRIES block the raw sign is convention-dependent, so IsDeemedPositive
         // (carried as-is) is the authoritative sign source.
-        Amount = l.Amount is null ? 0m : Math.Abs(l.Amount),
+        Amount = l.Amount is null ? 0m : Math.Abs(l.Amount.Value),
         IsDeemedPositive = l.IsDeemedPositive ?? false,
         IsPartyLedger = l.IsPartyLedger ?? false,
     };
@@ -576,7 +576,8 @@ public sealed class TallyConnectorExecutor : ITallyExecutor
     private static string ExtractReportName(RequestFrame request)
     {
         var root = request.Params;
-        if (root.TryGetProperty("reportName", out var name) && name.ValueKind == JsonValueKind.String)
+        if (root.ValueKind == JsonValueKind.Object &&
+            root.TryGetProperty("reportName", out var name) && name.ValueKind == JsonValueKind.String)
         {
             var s = name.GetString();
             if (!string.IsNullOrEmpty(s))
