@@ -8,7 +8,7 @@ using Syrinix.TallyConnector.Shared.Serialization;
 namespace Syrinix.TallyConnector.Agent.Executors;
 
 /// <summary>
-/// Cross-platform stub executor used for Phase 0 round-trip testing.
+/// Cross-platform stub executor used for round-trip testing.
 /// Returns canned, deterministic responses for known operations and rejects
 /// anything outside <see cref="OperationAllowList"/> with a catchable
 /// <see cref="TallyExecutionException"/>. Safe to run on Linux/macOS dev
@@ -161,7 +161,7 @@ public sealed class StubTallyExecutor : ITallyExecutor
     }
 
     /// <summary>
-    /// Canned ledger fixture used for Phase 0 round-trip tests. Returns a
+    /// Canned ledger fixture used for round-trip tests. Returns a
     /// representative slice of a simple B2B accounting estate:
     /// <list type="bullet">
     /// <item>A cash ledger (no GSTIN, no contact info).</item>
@@ -706,13 +706,13 @@ public sealed class StubTallyExecutor : ITallyExecutor
         ReportDto dto;
         // The match is ordinal and therefore case-sensitive. Any casing other than "TrialBalance"
         // that ReportName.IsKnown accepts gets the empty envelope.
-        if (string.Equals(reportName, "TrialBalance", StringComparison.Ordinal))
+        if (string.Equals(reportName, ReportName.TrialBalance, StringComparison.Ordinal))
         {
             // Only Trial Balance falls back to default dates when none are given. The other
             // reports echo null.
             dto = new ReportDto
             {
-                ReportName = "TrialBalance",
+                ReportName = ReportName.TrialBalance,
                 Company = companyOverride ?? defaultCompany,
                 FromDate = fromDate ?? "2026-04-01",
                 ToDate = toDate ?? "2026-06-30",
