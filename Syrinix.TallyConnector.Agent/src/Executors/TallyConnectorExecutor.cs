@@ -1,4 +1,3 @@
-using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using Syrinix.TallyConnector.Agent.Configuration;
@@ -65,7 +64,7 @@ public sealed class TallyConnectorExecutor : ITallyExecutor
 
     /// <summary>Tally host and port (e.g. <c>localhost:9000</c>), used in error
     /// messages and to build the raw-XML endpoint.</summary>
-    private readonly string _fullTallyUrl;
+    private readonly string _tallyHostAndPort;
 
     /// <summary>Bare host extracted from <c>TallyUrl</c> (no scheme, no port).</summary>
     private readonly string _tallyHost;
@@ -82,11 +81,10 @@ public sealed class TallyConnectorExecutor : ITallyExecutor
     public TallyConnectorExecutor(IOptions<AgentOptions> options)
     {
         ArgumentNullException.ThrowIfNull(options);
-        var o = options.Value;
-        var (host, port) = ParseTallyUrl(o.TallyUrl);
+        var (host, port) = ParseTallyUrl(options.Value.TallyUrl);
         _tallyHost = host;
         _tallyPort = port;
-        _fullTallyUrl = $"{host}:{port}";
+        _tallyHostAndPort = $"{host}:{port}";
         _tally = new TallyService();
         _tally.Setup(host, port);
     }
@@ -130,7 +128,7 @@ public sealed class TallyConnectorExecutor : ITallyExecutor
         {
             throw new TallyExecutionException(
                 "TALLY_UNREACHABLE",
-                $"Tally is not responding at {_fullTallyUrl}: {ex.Message}",
+                $"Tally is not responding at {_tallyHostAndPort}: {ex.Message}",
                 true,
                 ex);
         }
@@ -783,7 +781,7 @@ public sealed class TallyConnectorExecutor : ITallyExecutor
 
         var xml = xmlEl.GetString()!;
         using var content = new StringContent(xml, Encoding.UTF8, "text/xml");
-        using var resp = await s_rawHttp.PostAsync("http://" + _fullTallyUrl + "/", content, ct).ConfigureAwait(false);
+        using var resp = await s_rawHttp.PostAsync("http://" + _tallyHostAndPort + "/", content, ct).ConfigureAwait(false);
         var body = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
 
         var result = new { statusCode = (int)resp.StatusCode, body };
